@@ -97,6 +97,8 @@ namespace KMenu
     public static class Constants
     {
         public const String SHORTCUTS_CONFIG = "shortcuts.conf";
+        public const String AGENT_CONFIG = "agent.conf";
+        public const String AGENT_TOOL = "KAgent";
         public const String AGENT_LOG_NAME = "KAgent.log";
         public const String LOG_MUTEX_NAME = "KAgentLogLock";
 

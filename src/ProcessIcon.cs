@@ -195,6 +195,11 @@ namespace KMenu
             _fswUserReboot.Created += new FileSystemEventHandler(UserReboot_Created);
             _fswUserReboot.Deleted += new FileSystemEventHandler(UserReboot_Deleted);
 
+            // The handlers that hide the icon or show a balloon tip run on the UI thread.
+            _fswStop.SynchronizingObject = _notifyIcon.ContextMenuStrip;
+            _fswUserDeploy.SynchronizingObject = _notifyIcon.ContextMenuStrip;
+            _fswUserReboot.SynchronizingObject = _notifyIcon.ContextMenuStrip;
+
             // Listen for Events
             _fswConnected.EnableRaisingEvents = true;
             _fswTunnelVerify.EnableRaisingEvents = true;

@@ -325,6 +325,7 @@ namespace KMenu
             catch (Exception)
             {
                 Logger.LogMsg("SnoozeManager::SendSnoozeToK1", "Failure to send message to K1, agent might not be connected");
+                return false;
             }
 
             return true;
