@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -95,11 +94,6 @@ namespace KMenu.Tests
                 Thread.Sleep(50);
             }
             return false;
-        }
-
-        public static Color Pixel(Image image)
-        {
-            return ((Bitmap)image).GetPixel(8, 8);
         }
 
         public void Dispose()

@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -8,10 +9,15 @@ namespace KMenu.Tests
 {
     public class TrayTests
     {
-        static bool Shows(NotifyIcon tray, System.Drawing.Bitmap status, System.Drawing.Icon icon)
+        static Color Pixel(Image image)
         {
-            return Folders.Pixel(tray.ContextMenuStrip.Items["Status"].Image) == Folders.Pixel(status)
-                && Folders.Pixel(tray.Icon.ToBitmap()) == Folders.Pixel(icon.ToBitmap());
+            return ((Bitmap)image).GetPixel(8, 8);
+        }
+
+        static bool Shows(NotifyIcon tray, Bitmap status, Icon icon)
+        {
+            return Pixel(tray.ContextMenuStrip.Items["Status"].Image) == Pixel(status)
+                && Pixel(tray.Icon.ToBitmap()) == Pixel(icon.ToBitmap());
         }
 
         [Fact]
