@@ -229,6 +229,7 @@ namespace KMenu
             ChangeStatus();
             ChangeIcon();
             RemoveUserDeployMenu();
+            RemoveUserRebootMenu();
         }
 
         //  TUNNEL_VERIFY event
@@ -256,6 +257,7 @@ namespace KMenu
             else
             {
                 RemoveUserDeployMenu();
+                RemoveUserRebootMenu();
             }
         }
 
@@ -266,6 +268,7 @@ namespace KMenu
             ChangeStatus();
             ChangeIcon();
             RemoveUserDeployMenu();
+            RemoveUserRebootMenu();
         }
 
         //  AMP_SNOOZED file deleted
