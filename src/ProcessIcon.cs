@@ -195,8 +195,11 @@ namespace KMenu
             _fswUserReboot.Created += new FileSystemEventHandler(UserReboot_Created);
             _fswUserReboot.Deleted += new FileSystemEventHandler(UserReboot_Deleted);
 
-            // The handlers that hide the icon or show a balloon tip run on the UI thread.
+            // The handlers that change the icon, status or menu run on the UI thread, one at a time.
             _fswStop.SynchronizingObject = _notifyIcon.ContextMenuStrip;
+            _fswConnected.SynchronizingObject = _notifyIcon.ContextMenuStrip;
+            _fswTunnelVerify.SynchronizingObject = _notifyIcon.ContextMenuStrip;
+            _fswSnooze.SynchronizingObject = _notifyIcon.ContextMenuStrip;
             _fswUserDeploy.SynchronizingObject = _notifyIcon.ContextMenuStrip;
             _fswUserReboot.SynchronizingObject = _notifyIcon.ContextMenuStrip;
 
