@@ -157,13 +157,13 @@ namespace KMenu
 
             //  Connection monitor
             _fswConnected.Path = _config.data_path;
-            _fswConnected.Filter = "AMP_CONNECTED";
+            _fswConnected.Filter = Constants.MF_CONNECTED;
             _fswConnected.Created += new FileSystemEventHandler(Connection_Created);
             _fswConnected.Deleted += new FileSystemEventHandler(Connection_Deleted);
 
             //  TunnelVerify monitor
             _fswTunnelVerify.Path = _config.data_path;
-            _fswTunnelVerify.Filter = "TUNNEL_VERIFY";
+            _fswTunnelVerify.Filter = Constants.MF_TUNNEL_VERIFY;
             _fswTunnelVerify.Created += new FileSystemEventHandler(TunnelVerify_Event);
             _fswTunnelVerify.Deleted += new FileSystemEventHandler(TunnelVerify_Event);
             // Created, Deleted and Renamed all go to one handler, which checks whether the file
@@ -172,26 +172,26 @@ namespace KMenu
 
             //  Snooze monitor
             _fswSnooze.Path = _config.user_data_path;
-            _fswSnooze.Filter = "AMP_SNOOZED";
+            _fswSnooze.Filter = Constants.MF_SNOOZED;
             _fswSnooze.Created += new FileSystemEventHandler(Snooze_Created);
             _fswSnooze.Deleted += new FileSystemEventHandler(Snooze_Deleted);
 
             //  Shortcuts monitor
             _fswShortcuts.Path = _config.data_path;
-            _fswShortcuts.Filter = "shortcuts.conf";
+            _fswShortcuts.Filter = Constants.SHORTCUTS_CONFIG;
             _fswShortcuts.Created += new FileSystemEventHandler(Shortcuts_Created);
             _fswShortcuts.Deleted += new FileSystemEventHandler(Shortcuts_Deleted);
             _fswShortcuts.Renamed += new RenamedEventHandler(Shortcuts_Renamed);
 
             // Install requested monitor
             _fswUserDeploy.Path = _config.user_data_path;
-            _fswUserDeploy.Filter = "KACEPATCH_USER_DEPLOY";
+            _fswUserDeploy.Filter = Constants.MF_USER_DEPLOY;
             _fswUserDeploy.Created += new FileSystemEventHandler(UserDeploy_Created);
             _fswUserDeploy.Deleted += new FileSystemEventHandler(UserDeploy_Deleted);
 
             // Reboot requested monitor
             _fswUserReboot.Path = _config.user_data_path;
-            _fswUserReboot.Filter = "KACEPATCH_USER_REBOOT";
+            _fswUserReboot.Filter = Constants.MF_USER_REBOOT;
             _fswUserReboot.Created += new FileSystemEventHandler(UserReboot_Created);
             _fswUserReboot.Deleted += new FileSystemEventHandler(UserReboot_Deleted);
 
@@ -240,7 +240,7 @@ namespace KMenu
         {
             // Renaming to or from TUNNEL_VERIFY also lands here, so the file's presence on disk is
             // the only source of truth.
-            bool tunnel_verified = File.Exists(Path.Combine(_config.data_path, "TUNNEL_VERIFY"));
+            bool tunnel_verified = File.Exists(Path.Combine(_config.data_path, Constants.MF_TUNNEL_VERIFY));
 
             // bail if we have not changed
             if (_tunnel_verified == tunnel_verified)

@@ -101,7 +101,7 @@ namespace KMenu
         {
             this.Logger = null;
             string appdata_path = AgentConfig.GetAppDataPath();
-            CfgFilePath = Path.Combine(appdata_path, "shortcuts.conf");
+            CfgFilePath = Path.Combine(appdata_path, Constants.SHORTCUTS_CONFIG);
         }
 
     }
