@@ -55,7 +55,7 @@ namespace KMenu
             sm.Items.Add(menuItem);
 
             menuItem = new ToolStripMenuItem();
-            menuItem.Name = "Status";
+            menuItem.Name = Constants.MENU_NAME_STATUS;
             // status can be connected, disconnected or snoozed
             menuItem.Text = KMenu.Properties.Resources.txt_status;
             // The icon is chosen once, when the menu is built: connected or snoozed only when the
@@ -65,21 +65,21 @@ namespace KMenu
             cm.Items.Add(menuItem);
 
             menuItem = new ToolStripMenuItem();
-            menuItem.Name = "Inventory";
+            menuItem.Name = Constants.MENU_NAME_INVENTORY;
             menuItem.Text = KMenu.Properties.Resources.txt_inventory;
             menuItem.Click += new EventHandler(Inventory_Click);
             menuItem.Image = Properties.Resources.img_inventory;
             cm.Items.Add(menuItem);
 
             menuItem = new ToolStripMenuItem();
-            menuItem.Name = "Restart Agent";
+            menuItem.Name = Constants.MENU_NAME_RESTART_AGENT;
             menuItem.Text = KMenu.Properties.Resources.txt_restart_agent;
             menuItem.Click += new EventHandler(AgentRestart_Click);
             menuItem.Image = Properties.Resources.img_restart;
             cm.Items.Add(menuItem);
 
             menuItem = new ToolStripMenuItem();
-            menuItem.Name = "Snooze Agent";
+            menuItem.Name = Constants.MENU_NAME_SNOOZE_AGENT;
             menuItem.Text = KMenu.Properties.Resources.txt_snooze_agent;
             menuItem.Image = Properties.Resources.img_snooze;
             menuItem.DropDown = sm;
@@ -92,7 +92,7 @@ namespace KMenu
             cm.Items.Add(menuItem);
 
             menuItem = new ToolStripMenuItem();
-            menuItem.Name = "About";
+            menuItem.Name = Constants.MENU_NAME_ABOUT;
             menuItem.Text = KMenu.Properties.Resources.txt_about;
             menuItem.Click += new EventHandler(About_Click);
             menuItem.Image = Properties.Resources.img_about;
@@ -108,7 +108,7 @@ namespace KMenu
         {
             ToolStripMenuItem menuItem = new ToolStripMenuItem
             {
-                Name = "User Deploy",
+                Name = Constants.MENU_NAME_USER_DEPLOY,
                 Text = KMenu.Properties.Resources.txt_user_deploy
             };
 
@@ -121,7 +121,7 @@ namespace KMenu
         {
             ToolStripMenuItem menuItem = new ToolStripMenuItem
             {
-                Name = "User Reboot",
+                Name = Constants.MENU_NAME_USER_REBOOT,
                 Text = KMenu.Properties.Resources.txt_user_reboot
             };
 
@@ -156,7 +156,7 @@ namespace KMenu
             }
 
             menuItem = new ToolStripMenuItem();
-            menuItem.Name = "Shortcuts";
+            menuItem.Name = Constants.MENU_NAME_SHORTCUTS;
             menuItem.Text = KMenu.Properties.Resources.txt_shortcuts;
             menuItem.Image = Properties.Resources.img_shortcuts;
             menuItem.DropDown = sm;

@@ -368,7 +368,7 @@ namespace KMenu
         //  Change status on first entry in context menu
         private void ChangeStatus()
         {
-            int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey("Status");
+            int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey(Constants.MENU_NAME_STATUS);
             _notifyIcon.ContextMenuStrip.Items[item].Image = _connected && _tunnel_verified ?
                 (_snoozed ? KMenu.Properties.Resources.img_snooze
                     : KMenu.Properties.Resources.img_connect)
@@ -394,7 +394,7 @@ namespace KMenu
                 }
 
                 // The new item goes just above "About".
-                int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey("About");
+                int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey(Constants.MENU_NAME_ABOUT);
                 ToolStripMenuItem ud_menu = new KContextMenu().CreateUserDeployItem(_config);
                 if (ud_menu != null)
                 {
@@ -422,7 +422,7 @@ namespace KMenu
                     return;
                 }
 
-                int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey("About");
+                int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey(Constants.MENU_NAME_ABOUT);
                 ToolStripMenuItem ur_menu = new KContextMenu().CreateUserRebootItem();
                 if (ur_menu != null)
                 {
@@ -449,7 +449,7 @@ namespace KMenu
             }
 
             //  Shortcuts menu goes right after Snooze Agent
-            int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey("Snooze Agent");
+            int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey(Constants.MENU_NAME_SNOOZE_AGENT);
             // With no "Snooze Agent" item, IndexOfKey gives -1, so the shortcuts menu lands at
             // index 0.
             item++;
@@ -506,7 +506,7 @@ namespace KMenu
 
             // The flag is cleared even when no item with this key is found, so the state stays
             // consistent with the menu.
-            int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey("User Deploy");
+            int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey(Constants.MENU_NAME_USER_DEPLOY);
             if(item != -1)
             {
                 _notifyIcon.ContextMenuStrip.Items.RemoveAt(item);
@@ -528,7 +528,7 @@ namespace KMenu
                 return;
             }
 
-            int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey("User Reboot");
+            int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey(Constants.MENU_NAME_USER_REBOOT);
             if(item != -1)
             {
                 _notifyIcon.ContextMenuStrip.Items.RemoveAt(item);
@@ -551,7 +551,7 @@ namespace KMenu
                 return;
             }
 
-            int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey("Shortcuts");
+            int item = _notifyIcon.ContextMenuStrip.Items.IndexOfKey(Constants.MENU_NAME_SHORTCUTS);
             if(item != -1)
             {
                 _notifyIcon.ContextMenuStrip.Items.RemoveAt(item);
