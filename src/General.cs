@@ -35,9 +35,9 @@ namespace KMenu
         public const UInt32 WriteDac = 0x00040000;
         public const UInt32 WriteOwner = 0x00080000;
 
-        public const UInt32 StandardRightsExecute = 0x00020000;
-        public const UInt32 StandardRightsRead = 0x00020000;
-        public const UInt32 StandardRightsWrite = 0x00020000;
+        public const UInt32 StandardRightsExecute = ReadControl;
+        public const UInt32 StandardRightsRead = ReadControl;
+        public const UInt32 StandardRightsWrite = ReadControl;
         public const UInt32 StandardRightsRequired = 0x000F0000;
         public const UInt32 StandardRightsALL = 0x001F0000;
 
@@ -71,23 +71,23 @@ namespace KMenu
         /// Worked values: TokenRead is 0x20008, TokenWrite is 0x200E0 and TokenTrustConstraintMask
         /// is 0x20018.
         /// </summary>
-        public const UInt32 TokenRead = (0x00020000 | 0x00000008);
-        public const UInt32 TokenWrite = (0x00020000 | 0x00000020 | 0x00000040 | 0x00000080);
-        public const UInt32 TokenExecute = (0x00020000);
-        public const UInt32 TokenTrustConstraintMask =(0x00020000 | 0x00000008 | 0x00000010);
+        public const UInt32 TokenRead = (StandardRightsRead | TokenQuery);
+        public const UInt32 TokenWrite = (StandardRightsWrite | TokenAdjustPrivileges | TokenAdjustGroups | TokenAdjustDefault);
+        public const UInt32 TokenExecute = (StandardRightsExecute);
+        public const UInt32 TokenTrustConstraintMask =(StandardRightsRead | TokenQuery | TokenQuerySource);
         /// <summary>
         /// Evaluates to 0x000F00FF: StandardRightsRequired plus TokenAssignPrimary through
         /// TokenAdjustDefault. TokenAdjustSessionId (0x100) is not included.
         /// </summary>
-        public const UInt32 TokenAllAccess = (0x000F0000 |
-            0x00000001 |
-            0x00000002 |
-            0x00000004 |
-            0x00000008 |
-            0x00000010 |
-            0x00000020 |
-            0x00000040 |
-            0x00000080);
+        public const UInt32 TokenAllAccess = (StandardRightsRequired |
+            TokenAssignPrimary |
+            TokenDuplicate |
+            TokenImpersonate |
+            TokenQuery |
+            TokenQuerySource |
+            TokenAdjustPrivileges |
+            TokenAdjustGroups |
+            TokenAdjustDefault);
     }
 
     /// <summary>
