@@ -23,7 +23,7 @@ namespace KMenu
         public bool IsResetNeeded()
         {
             DateTime now = System.DateTime.Today;
-            return now != this.SnoozeStarted.Date ? true : false;
+            return now != this.SnoozeStarted.Date;
         }
 
         public void Snooze(int snoozeTime)
