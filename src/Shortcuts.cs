@@ -84,8 +84,7 @@ namespace KMenu
                         field = field + "\"";
                     }
 
-                    KeyValuePair<string, string> kvp = new KeyValuePair<string, string>(keyvalue[0], field);
-                    KeyValues.Add(kvp);
+                    KeyValues.Add(new KeyValuePair<string, string>(keyvalue[0], field));
                 }
             }
 

@@ -153,8 +153,7 @@ namespace KMenu
         private void SaveStatus(SnoozeStatus input)
         {
             string path = GetStatusFilePath();
-            var requestStrIn = JsonConvert.SerializeObject(input);
-            File.WriteAllText(path, requestStrIn);
+            File.WriteAllText(path, JsonConvert.SerializeObject(input));
         }
 
         /// <summary>
@@ -164,8 +163,7 @@ namespace KMenu
         {
             // Create an empty file for use as a signal for IPC
             string path = GetMarkerFilePath();
-            string message = snoozetime.ToString();
-            File.WriteAllText(path, message);
+            File.WriteAllText(path, snoozetime.ToString());
         }
 
         /// <summary>
@@ -195,8 +193,7 @@ namespace KMenu
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                     // The certificate is accepted only when the platform's own chain and name
                     // checks reported no errors.
-                    ServicePointManager.ServerCertificateValidationCallback = (
-                        RemoteCertificateValidationCallback)((sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; });
+                    ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return sslPolicyErrors == SslPolicyErrors.None; };
                     retrievedUrl = client.DownloadData(urlToFetchUploadPath);
                 }
             }
